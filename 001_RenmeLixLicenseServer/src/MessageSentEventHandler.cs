@@ -1,0 +1,7 @@
+namespace RenmeLix.LicenseServer
+{
+    /// <summary>
+    /// Encapsulates a method to handle message sent events
+    /// </summary>
+    public delegate void MessageSentEventHandler(object sender, CVMessageReceivedEventArgs e);
+}

@@ -1,0 +1,11 @@
+namespace RenmeLix.LicenseServer
+{
+    public enum ecv_LicenseDeniedReason
+    {
+        AllCheckedOut,
+        InternalServerError,
+        ClientNotAuthorized,
+        ToolLicenseNotFound,
+        WrongVersion
+    }
+}

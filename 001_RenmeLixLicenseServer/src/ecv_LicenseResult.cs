@@ -395,6 +395,18 @@ namespace RenmeLix.LicenseServer
         /// <summary>
         /// Server assembly version does not match client assembly version
         /// </summary>
-        ERR_WRONG_ASSEMBLY_VERSION
+        ERR_WRONG_ASSEMBLY_VERSION,
+        /// <summary>
+        /// An unlicensed trial is running; it counts as valid while it lasts.
+        /// </summary>
+        ERR_TRIAL_LICENSE,
+        /// <summary>
+        /// The license server's license does not cover the requested product.
+        /// </summary>
+        ERR_LICENSE_SERVER_WRONG_PRODUCT,
+        /// <summary>
+        /// The result is only reported to the user, with no further handling.
+        /// </summary>
+        ERR_USER_STDOUT_ONLY
     }
 }

@@ -20,7 +20,7 @@ using System.Security.Principal;
 
 using RenmeLix.LicenseServer;
 
-namespace CVLicenseService
+namespace RenmeLix.LicenseServer
 {
     internal class CVLicenseServer : ICVLicenseServer
     {
@@ -210,7 +210,7 @@ namespace CVLicenseService
                         if (lastPing.TotalMilliseconds >= _iKeepAliveInterval && !client.WaitingForPingback)
                         {
                             client.WaitingForPingback = true;
-                            client.SendMessage(new NetMessage((int)ecv_LicenseMessage.ecv_Ping));
+                            client.SendMessage(new NetMessage((int)ecv_LicenseMessage.KeepAlive));
                         }
                     }
                 }
@@ -260,7 +260,7 @@ namespace CVLicenseService
                     client = (ICVAsyncSocketClient)_socketClients[i];
                     try
                     {
-                        client.SendMessage(new NetMessage((int)ecv_LicenseMessage.ecv_DisconnectMsg));
+                        client.SendMessage(new NetMessage((int)ecv_LicenseMessage.Disconnect));
                     }
                     catch (Exception) { }
                     DisconnectClient(client);
@@ -304,17 +304,17 @@ namespace CVLicenseService
             CVLicenseInfoMessage lmsg;
             switch (msg.MessageType)
             {
-                case (int)ecv_LicenseMessage.ecv_RequestLicense:
+                case (int)ecv_LicenseMessage.LicenseRequest:
                     lmsg = new CVLicenseInfoMessage(msg);
                     LicenseRequest(client, lmsg);
                     break;
 
-                case (int)ecv_LicenseMessage.ecv_ReleaseLicense:
+                case (int)ecv_LicenseMessage.LicenseRelease:
                     lmsg = new CVLicenseInfoMessage(msg);
                     LicenseRelease(client, lmsg);
                     break;
 
-                case (int)ecv_LicenseMessage.ecv_EncryptionKey:
+                case (int)ecv_LicenseMessage.DESKey:
                     client.SetDecKey(msg.MessageData);
                     break;
             }
@@ -430,14 +430,14 @@ namespace CVLicenseService
                 Guid toolID = Guid.Empty;
                 if (lmsg.ProductCode == (int)ecv_LicenseModule.ecvTOOL)
                 {
-                    msg = new CVLicenseInfoMessage(ecv_LicenseMessage.ecv_ValidateLicense,
+                    msg = new CVLicenseInfoMessage(ecv_LicenseMessage.LicenseAck,
                         lmsg.ComputerName, lmsg.UserName, lmsg.ToolID);
                     msg.SetValue("Valid", lic.ToolEnabled(lmsg.ToolID).ToString());
                     toolID = lmsg.ToolID;
                 }
                 else
                 {
-                    msg = new CVLicenseInfoMessage(ecv_LicenseMessage.ecv_ValidateLicense,
+                    msg = new CVLicenseInfoMessage(ecv_LicenseMessage.LicenseAck,
                         lmsg.ComputerName, lmsg.UserName, lmsg.ProductCode);
                 }
                 Version v = Assembly.GetExecutingAssembly().GetName().Version;
@@ -453,34 +453,34 @@ namespace CVLicenseService
                 ecv_LicenseResult result = lic.ResultCode;
                 switch (result)
                 {
-                    case ecv_LicenseResult.ecv_LicenseExpired:
-                    case ecv_LicenseResult.ecv_LicenseMaxedOut:
-                        reason = ecv_LicenseDeniedReason.ecv_ReasonMaxInstances;
+                    case ecv_LicenseResult.ERR_SOFT_EXPIRATION:
+                    case ecv_LicenseResult.ERR_NO_LICENSES_AVAILABLE:
+                        reason = ecv_LicenseDeniedReason.AllCheckedOut;
                         break;
 
-                    case ecv_LicenseResult.ecv_ProductDisabled:
-                        reason = ecv_LicenseDeniedReason.ecv_ReasonNotEnabled;
+                    case ecv_LicenseResult.ERR_TOOL_NO_LICENSE:
+                        reason = ecv_LicenseDeniedReason.ToolLicenseNotFound;
                         break;
 
-                    case ecv_LicenseResult.ecv_LicenseFileMoved:
+                    case ecv_LicenseResult.ERR_FILE_HAS_BEEN_MOVED:
                         OnServerError(new ExceptionEventArgs(new System.Exception(
                             String.Format("License file has been moved: {0}, {1} to {2}, {3}",
                             lic.InstallComp, lic.InstallDir, lic.CurrentComp, lic.CurrentDir))));
-                        reason = ecv_LicenseDeniedReason.ecv_ReasonServerError;
+                        reason = ecv_LicenseDeniedReason.InternalServerError;
                         break;
 
-                    case ecv_LicenseResult.ecv_LicenseError:
+                    case ecv_LicenseResult.ERR_LICENSE_SERVER_INTERNAL_ERROR:
                         OnServerError(new ExceptionEventArgs(lic.LastError));
-                        reason = ecv_LicenseDeniedReason.ecv_ReasonServerError;
+                        reason = ecv_LicenseDeniedReason.InternalServerError;
                         break;
 
-                    case ecv_LicenseResult.ecv_LicenseServerIncompatible:
-                        reason = ecv_LicenseDeniedReason.ecv_ReasonVersionIncompatible;
+                    case ecv_LicenseResult.ERR_WRONG_ASSEMBLY_VERSION:
+                        reason = ecv_LicenseDeniedReason.WrongVersion;
                         break;
 
                     default:
                         OnServerError(new ExceptionEventArgs(new Exception(lic.ResultCode.ToString())));
-                        reason = ecv_LicenseDeniedReason.ecv_ReasonServerError;
+                        reason = ecv_LicenseDeniedReason.InternalServerError;
                         break;
                 }
                 if (lmsg.ProductCode == (int)ecv_LicenseModule.ecvTOOL)
@@ -641,7 +641,7 @@ namespace CVLicenseService
 
                 // Send the client its encryption key:
                 byte[] key = RandomKey(8);
-                client.Send(new NetMessage((int)ecv_LicenseMessage.ecv_EncryptionKey, key));
+                client.Send(new NetMessage((int)ecv_LicenseMessage.DESKey, key));
                 client.SetEncKey(key);
             }
 
@@ -701,24 +701,24 @@ namespace CVLicenseService
             {
                 switch (msg.MessageType)
                 {
-                    case (int)ecv_LicenseMessage.ecv_Ping:
+                    case (int)ecv_LicenseMessage.KeepAlive:
                         // Received ping, raise last ping and send data back:
                         client.WaitingForPingback = false;
                         try
                         {
-                            client.Send(new NetMessage((int)ecv_LicenseMessage.ecv_PingReply));
+                            client.Send(new NetMessage((int)ecv_LicenseMessage.KeepAliveAck));
                         }
                         catch (Exception) { }
 
                         client.LastPing = DateTime.Now;
                         break;
 
-                    case (int)ecv_LicenseMessage.ecv_PingReply:
+                    case (int)ecv_LicenseMessage.KeepAliveAck:
                         client.WaitingForPingback = false;
                         client.LastPing = DateTime.Now;
                         break;
 
-                    case (int)ecv_LicenseMessage.ecv_DisconnectMsg:
+                    case (int)ecv_LicenseMessage.Disconnect:
                         Disconnect(client);
                         break;
 
@@ -744,7 +744,7 @@ namespace CVLicenseService
             if ((majorVersion != v.Major) | (minorVersion != v.Minor))
             {
                 lic = new CVLicense(sComputer, sUser, iProductCode);
-                lic.SetResult(ecv_LicenseResult.ecv_LicenseServerIncompatible);
+                lic.SetResult(ecv_LicenseResult.ERR_WRONG_ASSEMBLY_VERSION);
             }
             else
             {
@@ -796,7 +796,7 @@ namespace CVLicenseService
             if ((majorVersion != v.Major) | (minorVersion != v.Minor))
             {
                 lic = new CVLicense(sComputer.ToLower(), sUser.ToLower(), ToolID);
-                lic.SetResult(ecv_LicenseResult.ecv_LicenseServerIncompatible);
+                lic.SetResult(ecv_LicenseResult.ERR_WRONG_ASSEMBLY_VERSION);
             }
             else
             {
@@ -826,7 +826,7 @@ namespace CVLicenseService
                 }
                 if (tool == null)
                 {
-                    lic.SetResult(ecv_LicenseResult.ecv_ProductDisabled);
+                    lic.SetResult(ecv_LicenseResult.ERR_TOOL_NO_LICENSE);
                 }
                 else if (lic.ValidateTool(_sLicFile, tool))
                 {
@@ -836,7 +836,7 @@ namespace CVLicenseService
                         OnLicenseFileChanged(new CVLicenseFileEventArgs(lic.LicenseFileName, lic.LicensesLeft));
                     }
                 }
-                else if (lic.ResultCode == ecv_LicenseResult.ecv_LicenseError)
+                else if (lic.ResultCode == ecv_LicenseResult.ERR_LICENSE_SERVER_INTERNAL_ERROR)
                 {
                     OnServerError(new ExceptionEventArgs(lic.LastError));
                 }
@@ -955,7 +955,7 @@ namespace CVLicenseService
             private bool _bIsValid = false;
             private string _sLastError = "";
             private Exception _LastEx = null;
-            private ecv_LicenseResult _Status = ecv_LicenseResult.ecv_LicenseError;
+            private ecv_LicenseResult _Status = ecv_LicenseResult.ERR_LICENSE_SERVER_INTERNAL_ERROR;
             private System.Object _clientsLock = new System.Object();
             private ConcurrentDictionary<Guid, bool> _ToolIDs;
             private string _InstallDir = null, _CurrentDir = null;
@@ -1088,7 +1088,7 @@ namespace CVLicenseService
                 _sComputer = sComputer;
                 _sUser = sUser;
                 _iProductCode = iProductCode;
-                _Status = ecv_LicenseResult.ecv_LicenseInvalid;
+                _Status = ecv_LicenseResult.PP_FAILURE;
 
                 _AppDataPath = LicenseConfiguration.NetworkSemaphoreDirectory;
                 if (!Directory.Exists(_AppDataPath))
@@ -1175,7 +1175,7 @@ namespace CVLicenseService
                         {
                             _LastEx = new Exception(_LFile.LastError.ErrorString);
                         }
-                        _Status = ecv_LicenseResult.ecv_LicenseNotFound;
+                        _Status = ecv_LicenseResult.ERR_CANNOT_OPEN_FILE;
                         _bIsValid = false;
 
                         CloseSemaphore();
@@ -1188,7 +1188,7 @@ namespace CVLicenseService
                     {
                         CloseSemaphore();
                         _bIsValid = false;
-                        _Status = ecv_LicenseResult.ecv_LicenseInvalid;
+                        _Status = ecv_LicenseResult.PP_FAILURE;
                         _bIsValid = false;
                         Logger.Log("License file not valid: " + _LFile.LastError);
                         return false;
@@ -1223,7 +1223,7 @@ namespace CVLicenseService
                                 {
                                     // Couldn't find open seat...
                                     Logger.Log("License search complete; no available licenses.");
-                                    _Status = ecv_LicenseResult.ecv_LicenseMaxedOut;
+                                    _Status = ecv_LicenseResult.ERR_NO_LICENSES_AVAILABLE;
                                     _bIsValid = false;
                                     CloseSemaphore();
                                 }
@@ -1232,7 +1232,7 @@ namespace CVLicenseService
                             {
                                 _LastEx = _semaphore.LastError.ErrorException;
                                 _sLastError = _semaphore.LastError.ErrorString;
-                                _Status = ecv_LicenseResult.ecv_LicenseError;
+                                _Status = ecv_LicenseResult.ERR_LICENSE_SERVER_INTERNAL_ERROR;
                                 _bIsValid = false;
                                 CloseSemaphore();
                             }
@@ -1242,7 +1242,7 @@ namespace CVLicenseService
                     if (_semaphore != null && _semaphore.IsValid)
                     {
                         // License is valid!
-                        _Status = ecv_LicenseResult.ecv_LicenseValid;
+                        _Status = ecv_LicenseResult.PP_SUCCESS;
                         _bIsValid = true;
                         // Check all modules - doesn't use semaphore
                         foreach (ecv_LicenseModule val in Enum.GetValues(typeof(ecv_LicenseModule)))
@@ -1258,7 +1258,7 @@ namespace CVLicenseService
                 }
                 catch (Exception e)
                 {
-                    _Status = ecv_LicenseResult.ecv_LicenseError;
+                    _Status = ecv_LicenseResult.ERR_LICENSE_SERVER_INTERNAL_ERROR;
                     _sLastError = "There was an error validating the license: " + e.Message;
                     _LastEx = e;
                     _bIsValid = false;
@@ -1292,7 +1292,7 @@ namespace CVLicenseService
                 if (productCode == 0 || productCode == 1)
                 {
                     // Old style license...
-                    return (_Status == ecv_LicenseResult.ecv_LicenseValid);
+                    return (_Status == ecv_LicenseResult.PP_SUCCESS);
                 }
                 else
                 {

@@ -5,6 +5,7 @@ using System.IO;
 using System.ServiceProcess;
 using System.Runtime.InteropServices;
 using System.Threading;
+using RenmeLix.LicenseServer;
 
 namespace CVLicenseService
 {
@@ -290,19 +291,19 @@ namespace CVLicenseService
 		{
 			switch (e.License.ResultCode)
 			{
-				case RenmeLix.LicenseServer.ecv_LicenseResult.ecv_LicenseResult_FileMoved:
+				case RenmeLix.LicenseServer.ecv_LicenseResult.ERR_FILE_HAS_BEEN_MOVED:
 					Logger.Log("Error: license file '" + e.License.LicenseFileName + "' has been moved from it's original location.");
 					EventLog.WriteEntry("RenmeLix License Server error: license file '" + e.License.LicenseFileName 
 						+ "' has been moved from it's original location.", EventLogEntryType.Error);
 					break;
-				case RenmeLix.LicenseServer.ecv_LicenseResult.ecv_LicenseResult_FileNotFound:
+				case RenmeLix.LicenseServer.ecv_LicenseResult.ERR_CANNOT_OPEN_FILE:
 					Logger.Log("Error: license file '" + e.License.LicenseFileName + "' does not exist.");
 					EventLog.WriteEntry("RenmeLix License Server error: license file '" + e.License.LicenseFileName 
 						+ "' does not exist.", EventLogEntryType.Error);
 					break;
 				// UserStdOutOnly has no special handling and falls through to the default text.
 				// Only the moved and missing file cases also reach the system event log.
-				case RenmeLix.LicenseServer.ecv_LicenseResult.ecv_LicenseResult_UserStdOutOnly:
+				case RenmeLix.LicenseServer.ecv_LicenseResult.ERR_USER_STDOUT_ONLY:
 				default:
 					Logger.Log("License denied for user '" + e.License.UserName +
 						"' on computer '" + e.License.ComputerName +

@@ -42,6 +42,11 @@ namespace RenmeLix.LicenseServerController {
                 updaterModulePath += "\\LicenseServerUpdater.exe";
         }
 
+        [STAThread]
+        static void Main() {
+            Application.Run(new CVLicenseServerController());
+        }
+
         #region UI
         private void ShowRecycleState() {
             if (_recycleService) {
@@ -265,7 +270,7 @@ namespace RenmeLix.LicenseServerController {
             if (!IsTaskSchedulerRunning())
                 return false;
 
-            TaskScheduler.ITaskService scheduler = (TaskScheduler.TaskScheduler) Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("0F87369F-A4E5-4CFC-BD3E-73E6154572DD")));
+            TaskScheduler.ITaskService scheduler = new TaskScheduler.TaskScheduler();
             // Missing values connect to the local scheduler as the current user.
             scheduler.Connect(Missing.Value, Missing.Value, Missing.Value, Missing.Value);
 
@@ -377,15 +382,15 @@ namespace RenmeLix.LicenseServerController {
             } finally {
                 // Every COM object taken from the scheduler is released here, whether registration
                 // succeeded or failed.
-                if (folder != null)
+                if (folder != null && System.Runtime.InteropServices.Marshal.IsComObject(folder))
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
-                if (action != null)
+                if (action != null && System.Runtime.InteropServices.Marshal.IsComObject(action))
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(action);
-                if (trigger != null)
+                if (trigger != null && System.Runtime.InteropServices.Marshal.IsComObject(trigger))
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(trigger);
-                if (task != null)
+                if (task != null && System.Runtime.InteropServices.Marshal.IsComObject(task))
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(task);
-                if (scheduler != null)
+                if (scheduler != null && System.Runtime.InteropServices.Marshal.IsComObject(scheduler))
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(scheduler);
             }
         }
@@ -394,7 +399,7 @@ namespace RenmeLix.LicenseServerController {
             if (!IsTaskSchedulerRunning())
                 return;
 
-            TaskScheduler.ITaskService scheduler = (TaskScheduler.TaskScheduler)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("0F87369F-A4E5-4CFC-BD3E-73E6154572DD")));
+            TaskScheduler.ITaskService scheduler = new TaskScheduler.TaskScheduler();
             TaskScheduler.ITaskFolder folder = null;
             TaskScheduler.IRegisteredTaskCollection tasks = null;
 
@@ -420,11 +425,11 @@ namespace RenmeLix.LicenseServerController {
             } catch (Exception err) {
                 MessageBox.Show("Error deleting the service recycler: " + err.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             } finally {
-                if (folder != null)
+                if (folder != null && System.Runtime.InteropServices.Marshal.IsComObject(folder))
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
-                if (tasks != null)
+                if (tasks != null && System.Runtime.InteropServices.Marshal.IsComObject(tasks))
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(tasks);
-                if (scheduler != null)
+                if (scheduler != null && System.Runtime.InteropServices.Marshal.IsComObject(scheduler))
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(scheduler);
             }
         }
@@ -433,7 +438,7 @@ namespace RenmeLix.LicenseServerController {
             if (!IsTaskSchedulerRunning())
                 return;
 
-            TaskScheduler.ITaskService scheduler = (TaskScheduler.TaskScheduler)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("0F87369F-A4E5-4CFC-BD3E-73E6154572DD")));
+            TaskScheduler.ITaskService scheduler = new TaskScheduler.TaskScheduler();
             TaskScheduler.ITaskFolder folder = null;
             TaskScheduler.IRegisteredTaskCollection tasks = null;
 
@@ -453,11 +458,11 @@ namespace RenmeLix.LicenseServerController {
             } catch (Exception err) {
                 MessageBox.Show("Error disabling the service recycler: " + err.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             } finally {
-                if (folder != null)
+                if (folder != null && System.Runtime.InteropServices.Marshal.IsComObject(folder))
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
-                if (tasks != null)
+                if (tasks != null && System.Runtime.InteropServices.Marshal.IsComObject(tasks))
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(tasks);
-                if (scheduler != null)
+                if (scheduler != null && System.Runtime.InteropServices.Marshal.IsComObject(scheduler))
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(scheduler);
             }
         }

@@ -135,7 +135,7 @@ namespace RenmeLix.LicenseServerController
                             sStatus = "Valid.  ";
 	                        _client.ReleaseLicense(tool.CLSID);
                         } else {
-                            if (status.ResultCode == ecv_LicenseResult.ecv_LicenseResult_MsgLicenseNotInstalled) {
+                            if (status.ResultCode == ecv_LicenseResult.ERR_MUST_ACTIVATE_LOCAL) {
                                 sStatus = _notActivatedText;
                             } else {
                                 sStatus = "Error: " + status.UserReason;
@@ -221,7 +221,7 @@ namespace RenmeLix.LicenseServerController
                 } else {
                     //unlikely case--would have to be a LS that can start with an invalid license (i.e. if lic file includes non-enabled capabilities)
                     sDetails += Environment.NewLine + "License NOT activated: ";
-                    if (_client.LicenseStatus.ResultCode == ecv_LicenseResult.ecv_LicenseResult_FileNotFound) {
+                    if (_client.LicenseStatus.ResultCode == ecv_LicenseResult.ERR_CANNOT_OPEN_FILE) {
                         sDetails += "license file not found";
                         // This replaces the ID set above, because without a file the number means
                         // nothing.

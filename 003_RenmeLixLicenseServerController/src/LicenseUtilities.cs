@@ -1,8 +1,8 @@
 using System;
+using System.Resources;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using RenmeLix.LicenseServer;
-using ArcPlus.LicenseManager;
 using TaskService = TaskScheduler.TaskScheduler; // need to alias this to disambiguate name from namespace.
 
 namespace RenmeLix.LicenseServerController
@@ -30,6 +30,33 @@ namespace RenmeLix.LicenseServerController
 			return ( hourVal + minutesVal );
 		}
 
+	}
+
+	/// <summary>
+	/// The license texts, from the string resource LicenseStrings.
+	/// </summary>
+	public class LicenseUtilities
+	{
+		private static ResourceManager _resources = new ResourceManager("RenmeLix.LicenseServerController.LicenseStrings", typeof(LicenseUtilities).Assembly);
+
+		/// <summary>
+		/// The text of a key. A missing key throws when bRequired is set, else gives an empty text.
+		/// </summary>
+		public static string LoadString(string key, bool bRequired)
+		{
+			string sText = _resources.GetString(key);
+			if (sText == null && bRequired)
+				throw new MissingManifestResourceException("No license text '" + key + "'.");
+			return sText ?? "";
+		}
+
+		/// <summary>
+		/// The text of a key with its {0}, {1}, ... filled from args.
+		/// </summary>
+		public static string CreateString(string key, string[] args)
+		{
+			return String.Format(LoadString(key, false), args);
+		}
 	}
 
 	public interface ICVLicenseStatus
@@ -164,7 +191,7 @@ namespace RenmeLix.LicenseServerController
 			bool bIsExpired = false;
 
 			// A version evaluation ignores the day count and names the version instead.
-			if (licenseDuration == ecv_LicenseDuration.ecv_LicenseDuration_VersionEvaluation)
+			if (licenseDuration == ecv_LicenseDuration.FullNonExpiring)
 			{
 				_expirationMsg = "Your license is valid for version " + productVersion + ".";
 				return;
@@ -206,12 +233,12 @@ namespace RenmeLix.LicenseServerController
 			}
 
 			// Any duration other than License or Support leaves the note empty.
-			if (licenseDuration == ecv_LicenseDuration.ecv_LicenseDuration_License)
+			if (licenseDuration == ecv_LicenseDuration.TimeLimited)
 			{
 				_expirationMsg = string.Format(msg, "license");
 
 			}
-			else if (licenseDuration == ecv_LicenseDuration.ecv_LicenseDuration_Support)
+			else if (licenseDuration == ecv_LicenseDuration.Subscription)
 			{
 				_expirationMsg = string.Format(msg, "technical support");
 			}
@@ -232,119 +259,119 @@ namespace RenmeLix.LicenseServerController
 
 			switch (_result)
 			{
-				case (int) ecv_LicenseResult.ecv_LicenseResult_Init:
+				case (int) ecv_LicenseResult.ERR_CANNOT_CREATE_FILE:
 					_cvMessage = GetResource("err_lic_directory_readonly");
 					break;
-				case (int) ecv_LicenseResult.ecv_LicenseResult_Registry:
+				case (int) ecv_LicenseResult.ERR_MISSING_REGKEY:
 					_cvMessage = GetResource("err_lic_directory_not_found");
 					break;
-				case (int) ecv_LicenseResult.ecv_LicenseResult_OK:
+				case (int) ecv_LicenseResult.PP_SUCCESS:
 					_valid = true;
 					_enabledMsg = "";
 					break;
-				case (int) ecv_LicenseResult.ecv_LicenseResult_Trial:
+				case (int) ecv_LicenseResult.ERR_TRIAL_LICENSE:
 					_valid = true; // trial is a valid status, so return that it's valid.
 					_enabledMsg = ""; 
 
 					_title = LicenseUtilities.LoadString("str_lic_trial_warning_title", false); 
 					_cvMessage = LicenseUtilities.CreateString("str_lic_trial_warning", new string[] { "-2" });
 					break;
-				case (int) ecv_LicenseResult.ecv_LicenseResult_FileNotFound:
+				case (int) ecv_LicenseResult.ERR_CANNOT_OPEN_FILE:
 					_title = GetResource("err_lic_file_missing_title");
 					_cvMessage = GetResource("err_lic_file_missing_message");
 					_valid = false;
 					break;
-				case (int) ecv_LicenseResult.ecv_LicenseResult_DirNotFound:
+				case (int) ecv_LicenseResult.ERR_DIRECTORY_MISSING:
 					_title = GetResource("err_lic_directory_missing_title");
 					_cvMessage = GetResource("err_lic_directory_missing_message");
 					_valid = false;
 					break;
-				case (int) ecv_LicenseResult.ecv_LicenseResult_Override:
+				case (int) ecv_LicenseResult.ERR_FILE_HAS_BEEN_MOVED:
 					_title = GetResource("err_lic_file_missing_title");
 					_cvMessage = GetResource("err_lic_file_moved_message");
 					_valid = false;
 					break;
-				case (int) ecv_LicenseResult.ecv_LicenseResult_SeatsTaken:
+				case (int) ecv_LicenseResult.ERR_SINGLE_USER_LICENSE_FULL:
 					_title = GetResource("err_lic_no_seat_available_title");
 					_cvMessage = GetResource("err_lic_no_seat_available_message");
 					_valid = false;
 					break;
-				case (int) ecv_LicenseResult.ecv_LicenseResult_NoUSBKey:
+				case (int) ecv_LicenseResult.ERR_USB_KEY_NOT_FOUND:
 					_title = GetResource("err_lic_usb_key_title");
 					_cvMessage = GetResource("err_lic_no_usb_key_found_message");
 					_valid = false;
 					break;
-				case (int) ecv_LicenseResult.ecv_LicenseResult_BadUSBKey:
+				case (int) ecv_LicenseResult.ERR_INCORRECT_USB_KEY:
 					_title = GetResource("err_lic_usb_key_title");
 					_cvMessage = GetResource("err_lic_incorrect_usb_key_found_message");	
 					_valid = false;
 					break;
-				case (int) ecv_LicenseResult.ecv_LicenseResult_ServerNotFound:
+				case (int) ecv_LicenseResult.ERR_LICENSE_SERVER_NOT_FOUND:
 					_title = GetResource("err_lic_server_title");
 					_cvMessage = GetResource("err_lic_server_not_found");
 					_valid = false;
 					break;
-				case (int) ecv_LicenseResult.ecv_LicenseResult_ServerRefused:
+				case (int) ecv_LicenseResult.ERR_LICENSE_SERVER_REFUSED_CONNECTION:
 					_title = GetResource("err_lic_server_title");
 					_cvMessage = GetResource("err_lic_server_refused");
 					_valid = false;
 					break;
-				case (int) ecv_LicenseResult.ecv_LicenseResult_ServerNoSeat:
+				case (int) ecv_LicenseResult.ERR_NO_LICENSES_AVAILABLE:
 					_title = GetResource("err_lic_no_seats_available_title");
 					_cvMessage = GetResource("err_lic_no_seats_available_message");
 					_valid = false;
 					break;
-				case (int) ecv_LicenseResult.ecv_LicenseResult_ServerInternalError:
+				case (int) ecv_LicenseResult.ERR_LICENSE_SERVER_INTERNAL_ERROR:
 					_title = GetResource("err_server_title");
 					_cvMessage = GetResource("err_lic_server_internal");
 					_valid = false;
 					break;
-				case (int) ecv_LicenseResult.ecv_LicenseResult_ServerNoLicense:
+				case (int) ecv_LicenseResult.ERR_LICENSE_SERVER_INVALID_LICENSE:
 					_title = GetResource("err_server_title");
 					_cvMessage = GetResource("err_lic_server_invalid_license");
 					_valid = false;
 					break;
-				case (int) ecv_LicenseResult.ecv_LicenseResult_ToolServerNoLicense:
+				case (int) ecv_LicenseResult.ERR_TOOL_NO_LICENSE:
 					_title = GetResource("err_too_title");
 					_cvMessage = GetResource("err_tool_no_license");
 					_valid = false;
 					break;
-				case (int) ecv_LicenseResult.ecv_LicenseResult_ServerBadProduct:
+				case (int) ecv_LicenseResult.ERR_LICENSE_SERVER_WRONG_PRODUCT:
 					_title = GetResource("err_lic_server_invalid_license");
 					_cvMessage = GetResource("err_lic_file_invalid_product");
 					_valid = false;
 					break;
-				case (int) ecv_LicenseResult.ecv_LicenseResult_ServerWrongVersion:
+				case (int) ecv_LicenseResult.ERR_WRONG_ASSEMBLY_VERSION:
 					_title = GetResource("err_lic_server_wrong_version_title");
 					_cvMessage = GetResource("err_lic_server_wrong_version");
 					_valid = false;
 					break;
-				case (int) ecv_LicenseResult.ecv_LicenseResult_BadFrameworkVersion:
+				case (int) ecv_LicenseResult.ERR_WRONG_LF_VERSION:
 					_title = GetResource("err_lic_invalid_version_title");
 					_cvMessage = GetResource("err_lic_invalid_version");
 					_valid = false;
 					break;
-				case (int) ecv_LicenseResult.ecv_LicenseResult_ExpiredTrial:
+				case (int) ecv_LicenseResult.ERR_DEMO_HAS_EXPIRED:
 					_title = LicenseUtilities.LoadString("str_lic_trial_warning_title", false); 
 					_cvMessage = LicenseUtilities.LoadString("err_lic_trial_expiration", false);
 					_valid = false;
 					break;
-				case (int) ecv_LicenseResult.ecv_LicenseResult_FileCannotWrite:
+				case (int) ecv_LicenseResult.ERR_CANNOT_WRITE_FILE:
 					_title = GetResource("err_lic_file_cannot_write_title");
 					_cvMessage = GetResource("err_lic_file_cannot_write_message");
 					_valid = false;
 					break;
-				case (int) ecv_LicenseResult.ecv_LicenseResult_FileInvalid:
+				case (int) ecv_LicenseResult.PP_FAILURE:
 					_title = GetResource("err_lic_file_invalid_title");
 					_cvMessage = GetResource("err_lic_file_invalid_message");
 					_valid = false;
 					break;
-				case (int) ecv_LicenseResult.ecv_LicenseResult_FileCorrupt:
+				case (int) ecv_LicenseResult.ERR_CORRUPT_LICENSE_FILE:
 					_title = GetResource("err_lic_file_invalid_title");
 					_cvMessage = GetResource("err_lic_file_invalid_message");
 					_valid = false;
 					break;
-				case (int) ecv_LicenseResult.ecv_LicenseResult_Expired:
+				case (int) ecv_LicenseResult.ERR_SOFT_EXPIRATION:
 					_title = GetResource("err_lic_expiration_title");
 					_cvMessage = GetResource("err_lic_expiration_message");
 					// Expired and NoSeatsAvailable are the only results that clear CallSupport.
@@ -352,7 +379,7 @@ namespace RenmeLix.LicenseServerController
 					_callSupport = false;
 					_valid = false;
 					break;
-				case (int) ecv_LicenseResult.ecv_LicenseResult_NoSeatsAvailable:
+				case (int) ecv_LicenseResult.ERR_NO_MORE_SOFTWARE_KEYS_AVAILABLE:
 					_title = GetResource("err_lic_no_seats_available_title");
 					_cvMessage = GetResource("err_lic_no_seats_available_message");
 					_callSupport = false;

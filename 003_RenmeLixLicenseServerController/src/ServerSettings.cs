@@ -285,7 +285,7 @@ namespace RenmeLix.LicenseServerController {
 			this.udLogSize.Value = this._iLogSize;
 			int hour = 0;
 			int min = 0;
-			Utility.ParseTime_From24HourValue(this._recycleTime, out hour, out min);
+			Utility.ParseTime_From24HourValue(this._recycleTime, ref hour, ref min);
 			this.dtpRecycleTime.Value = System.DateTime.Today.AddHours(hour).AddMinutes(min);
 
 			// Load list of days into combobox

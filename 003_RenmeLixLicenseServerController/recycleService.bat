@@ -1,0 +1,2 @@
+net stop "RenmeLix License Server"
+net start "RenmeLix License Server"

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -85,6 +86,20 @@ namespace Tests
             }
             Assert.Contains(text, log);
             return log;
+        }
+
+        /// <summary>Starts the service under mono-service, as the README does, and waits until it listens.</summary>
+        public static void StartService(string lockFile, int port)
+        {
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CVLicenseService.exe");
+            Process.Start(new ProcessStartInfo("mono-service", "-l:" + lockFile + " -d:" + Dir + " " + exe) { UseShellExecute = false }).WaitForExit();
+            WaitForLog("started using port " + port);
+        }
+
+        /// <summary>Ends a service that a test left running.</summary>
+        public static void KillService(string lockFile)
+        {
+            Process.Start("pkill", "-f \"mono-service.exe -l:" + lockFile + "\"").WaitForExit();
         }
 
         public static bool Listening(int port)

@@ -233,12 +233,10 @@ namespace Tests
         {
             int port = TestSettings.FreePort();
             TestSettings.Save(port);
-            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CVLicenseService.exe");
             string lockFile = Path.Combine(TestSettings.Dir, "service.lock");
-            Process.Start(new ProcessStartInfo("mono-service", "-l:" + lockFile + " -d:" + TestSettings.Dir + " " + exe) { UseShellExecute = false }).WaitForExit();
             try
             {
-                TestSettings.WaitForLog("started using port " + port);
+                TestSettings.StartService(lockFile, port);
                 using (TestClient client = new TestClient(port))
                 {
                     Process.Start("kill", "-TERM " + File.ReadAllText(lockFile).Trim()).WaitForExit();
@@ -251,7 +249,7 @@ namespace Tests
             }
             finally
             {
-                Process.Start("pkill", "-f \"mono-service.exe -l:" + lockFile + "\"").WaitForExit();
+                TestSettings.KillService(lockFile);
             }
         }
 

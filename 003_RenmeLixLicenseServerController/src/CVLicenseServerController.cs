@@ -613,8 +613,12 @@ namespace RenmeLix.LicenseServerController {
         private void mnuViewLog_Click(System.Object sender, System.EventArgs e) {
             try {
                 // The log path is opened with its associated program. A null or missing path
-                // raises an exception and shows the error below.
-                System.Diagnostics.Process.Start(this._sLogFile);
+                // raises an exception and shows the error below. Mono's shell execute does not
+                // reach the desktop's opener on Linux, so an existing log is handed to xdg-open.
+                if (Environment.OSVersion.Platform == PlatformID.Unix && File.Exists(this._sLogFile))
+                    System.Diagnostics.Process.Start("xdg-open", "\"" + this._sLogFile + "\"");
+                else
+                    System.Diagnostics.Process.Start(this._sLogFile);
             } catch (System.Exception) {
                 MessageBox.Show("Error opening log file.", "View Log", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }

@@ -15,18 +15,18 @@ namespace Tests
 {
     public class ControllerTests
     {
-        private static int Setup(bool installed)
+        private static LicenseServerRegistrySettings Setup(bool installed)
         {
             TestSettings.InstallService(installed);
             File.Delete(TestSettings.LockFile);
-            return TestSettings.Save(TestSettings.FreePort()).ServerPort;
+            return TestSettings.Save(TestSettings.FreePort());
         }
 
         [Fact]
         public void MainWindowShowsServerPortAndStateWithTheActionsItAllows()
         {
-            int port = Setup(true);
-            LicenseServerRegistrySettings settings = LicenseRegistry.ReadLicenseServerSetting();
+            LicenseServerRegistrySettings settings = Setup(true);
+            int port = settings.ServerPort;
             settings.RecycleService = true;
             settings.RecycleRecurrence = 14;
             LicenseRegistry.SaveLicenseInfo_NetworkServer(settings);
@@ -60,8 +60,7 @@ namespace Tests
         [Fact]
         public void FirstRunOpensTheSettingsDialog()
         {
-            Setup(true);
-            LicenseServerRegistrySettings settings = LicenseRegistry.ReadLicenseServerSetting();
+            LicenseServerRegistrySettings settings = Setup(true);
             settings.ServerPort = 0;
             LicenseRegistry.SaveLicenseInfo_NetworkServer(settings);
             using (ControlPanel panel = new ControlPanel())
@@ -120,8 +119,7 @@ namespace Tests
         [Fact]
         public void StoredPortOutOfRangeIsRefusedByTheSettingsDialog()
         {
-            Setup(true);
-            LicenseServerRegistrySettings settings = LicenseRegistry.ReadLicenseServerSetting();
+            LicenseServerRegistrySettings settings = Setup(true);
             settings.ServerPort = 40000;
             LicenseRegistry.SaveLicenseInfo_NetworkServer(settings);
             using (ControlPanel panel = new ControlPanel())
@@ -152,7 +150,7 @@ namespace Tests
 
         private static void WithRunningService(Action<ControlPanel, CVLicenseServerController> act)
         {
-            int port = Setup(true);
+            int port = Setup(true).ServerPort;
             try
             {
                 TestSettings.StartService(TestSettings.LockFile, port);

@@ -60,15 +60,20 @@ namespace Tests
         [Fact]
         public void FirstRunOpensTheSettingsDialog()
         {
-            LicenseServerRegistrySettings settings = Setup(true);
-            settings.ServerPort = 0;
-            LicenseRegistry.SaveLicenseInfo_NetworkServer(settings);
+            Setup(true);
+            TestSettings.Clear();
+            string defaultLog = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cvserver.log");
+            File.Delete(defaultLog);
             using (ControlPanel panel = new ControlPanel())
             {
                 ServerSettings dialog = panel.Window<ServerSettings>();
                 Assert.Equal(18000m, panel.Do(dialog, () => dialog.udPort.Value));
-                panel.Do(dialog, () => { dialog.btnCancel.PerformClick(); return 0; });
-                Assert.Equal("0", panel.Do(panel.Main, () => panel.Main.lblPort.Text));
+                panel.Click(dialog, () => dialog.btnOK.PerformClick());
+                Assert.Contains("does not exist.  Do you want to create it?", panel.Answer(DialogResult.Yes));
+                panel.Until(panel.Main, () => panel.Main.lblPort.Text == "18000");
+                LicenseServerRegistrySettings saved = LicenseRegistry.ReadLicenseServerSetting();
+                Assert.Equal(defaultLog, saved.LogFile);
+                Assert.Equal(10, saved.MaxLogLength);
             }
         }
 

@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using Microsoft.Win32;
 using RenmeLix.LicenseServer;
 using Xunit;
 
@@ -62,10 +63,13 @@ namespace Tests
     public class LicenseFileTests
     {
         [Fact]
-        public void SettingsAreReadBackAsSavedAndNullWhileUnsaved()
+        public void SettingsAreReadBackAsSavedAndWithALogSizeTheDialogAcceptsWhileUnsaved()
         {
             TestSettings.Clear();
-            Assert.Null(LicenseRegistry.ReadLicenseServerSetting());
+            Assert.Equal(10, LicenseRegistry.ReadLicenseServerSetting().MaxLogLength);
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(LicenseRegistry.LicenseServerKey))
+                key.SetValue("ServerPort", 18123);
+            Assert.Equal(10, LicenseRegistry.ReadLicenseServerSetting().MaxLogLength);
 
             LicenseRegistry.SaveLicenseInfo_NetworkServer(new LicenseServerRegistrySettings()
             {

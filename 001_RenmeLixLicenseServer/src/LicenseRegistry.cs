@@ -12,7 +12,8 @@ namespace RenmeLix.LicenseServer
         public const string LicenseServerKey = @"SOFTWARE\RenmeLix\License Server";
 
         /// <summary>
-        /// The stored settings, or null while none were saved.
+        /// The stored settings; a value never stored reads as 0, null or false, the log size as
+        /// LicenseServerRegistrySettings.DefaultMaxLogLength.
         /// </summary>
         public static LicenseServerRegistrySettings ReadLicenseServerSetting()
         {
@@ -20,14 +21,14 @@ namespace RenmeLix.LicenseServer
             {
                 if (key == null)
                 {
-                    return null;
+                    return new LicenseServerRegistrySettings();
                 }
                 return new LicenseServerRegistrySettings()
                 {
                     ServerPort = Convert.ToInt32(key.GetValue("ServerPort", 0)),
                     File = (string)key.GetValue("File"),
                     LogFile = (string)key.GetValue("LogFile"),
-                    MaxLogLength = Convert.ToInt32(key.GetValue("MaxLogLength", 0)),
+                    MaxLogLength = Convert.ToInt32(key.GetValue("MaxLogLength", LicenseServerRegistrySettings.DefaultMaxLogLength)),
                     RecycleService = Convert.ToInt32(key.GetValue("RecycleService", 0)) != 0,
                     RecycleDay = (DayOfWeek)Convert.ToInt32(key.GetValue("RecycleDay", 0)),
                     RecycleRecurrence = Convert.ToInt32(key.GetValue("RecycleRecurrence", 0)),

@@ -14,8 +14,11 @@ namespace RenmeLix.LicenseServer
 
         public string LogFile { get; set; }
 
+        /// <summary>Log size while none was stored: the smallest the settings dialog accepts</summary>
+        public const int DefaultMaxLogLength = 10;
+
         /// <summary>Largest size of the log file, in KB</summary>
-        public int MaxLogLength { get; set; }
+        public int MaxLogLength { get; set; } = DefaultMaxLogLength;
 
         public bool RecycleService { get; set; }
 

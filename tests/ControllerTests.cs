@@ -122,6 +122,51 @@ namespace Tests
         }
 
         [Fact]
+        public void SettingsDialogCreatesTheFoldersOfALogPathUpToItsTop()
+        {
+            Setup(true);
+            string dir = Path.Combine(TestSettings.Dir, Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string cwd = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = dir;
+            try
+            {
+                using (ControlPanel panel = new ControlPanel())
+                {
+                    CVLicenseServerController main = panel.Main;
+                    panel.Click(main, () => main.mnuSettings.PerformClick());
+                    ServerSettings dialog = panel.Window<ServerSettings>();
+                    panel.Do(dialog, () => dialog.txtLogFile.Text = Path.Combine("logs", "server.log"));
+                    panel.Click(dialog, () => dialog.btnOK.PerformClick());
+                    Assert.Contains("does not exist.  Do you want to create it?", panel.Answer(DialogResult.Yes));
+                    panel.Until(main, () => !dialog.Visible);
+                    Assert.True(File.Exists(Path.Combine(dir, "logs", "server.log")), "log created");
+                }
+            }
+            finally
+            {
+                Environment.CurrentDirectory = cwd;
+            }
+        }
+
+        [Fact]
+        public void SettingsDialogTurnsRecyclingOffWhileTheTaskSchedulerIsNotRunning()
+        {
+            Setup(true);
+            using (ServerSettings dialog = new ServerSettings())
+            {
+                dialog.Port = 18000;
+                dialog.LogFile = TestSettings.LogFile;
+                dialog.LogFileSize = 10;
+                dialog.RecycleService = true;
+                dialog.EnableRecycleServices = false;
+                dialog.Shown += (sender, e) => dialog.btnOK.PerformClick();
+                Assert.Equal(DialogResult.OK, dialog.ShowDialog());
+                Assert.False(dialog.RecycleService);
+            }
+        }
+
+        [Fact]
         public void StoredPortOutOfRangeIsRefusedByTheSettingsDialog()
         {
             LicenseServerRegistrySettings settings = Setup(true);

@@ -45,6 +45,29 @@ namespace Tests
             byte[] afterDispose = pool.CheckOut(8);
             Assert.Equal(8, afterDispose.Length);
             Assert.NotSame(again, afterDispose);
+
+            // Threads checking out the same length at once each get an array of their own.
+            Exception error = null;
+            Thread[] threads = new Thread[4];
+            for (int t = 0; t < threads.Length; t++)
+            {
+                threads[t] = new Thread(() =>
+                {
+                    try
+                    {
+                        for (int i = 0; i < 100000; i++)
+                            pool.CheckOut(16);
+                    }
+                    catch (Exception e)
+                    {
+                        error = e;
+                    }
+                });
+                threads[t].Start();
+            }
+            foreach (Thread thread in threads)
+                thread.Join();
+            Assert.Null(error);
         }
     }
 

@@ -65,12 +65,13 @@ namespace RenmeLix.LicenseServer
             // Zero or negative lengths get null, and no stack is created for them.
             if (length > 0)
             {
-                // Guarantees the stack for this length holds at least one array, so the Pop below
-                // has something to take.
-                AddArray(length);
                 byte[] buffer = null;
                 lock (_buffersLock)
                 {
+                    // Guarantees the stack for this length holds at least one array, so the Pop
+                    // below has something to take; both run under the one lock, so another thread
+                    // cannot take that array in between.
+                    AddArray(length);
                     // Reused arrays are not cleared, so they may still hold bytes from their last
                     // use.
                     buffer = _buffers[length].Pop();

@@ -70,9 +70,10 @@ namespace CVLicenseService
 
 				_logger = new Logger();
 			}
-			catch (Exception)
+			catch (Exception e)
 			{
-				// screw it
+				Logger.Log("Error reading settings from registry: " + e.Message);
+				EventLog.WriteEntry("Error reading settings from registry: " + e.Message, EventLogEntryType.Error);
 			}
 		}
 
@@ -113,12 +114,12 @@ namespace CVLicenseService
 			try
 			{
 				// Port 0 is the field default. It is still 0 when the settings had no port or
-				// GetSettings threw, because that exception is swallowed.
+				// GetSettings threw, which it logs.
 				if (_iPort == 0)
 				{
 					Logger.Log("Error starting RenmeLix License Server: no port specified and none found in registry.");
 					EventLog.WriteEntry("Error starting RenmeLix License Server: no port specified and none found in registry.", EventLogEntryType.Error);
-					OnStop();
+					Stop();
 				}
 				else if (!File.Exists(_sLicFile))
 				{
@@ -126,7 +127,7 @@ namespace CVLicenseService
 					// setting that was never read also ends up here.
 					Logger.Log("Error starting RenmeLix License Server: no license file path specified and none found in registry.");
 					EventLog.WriteEntry("Error starting RenmeLix License Server: no license file path specified and none found in registry.", EventLogEntryType.Error);
-					OnStop();
+					Stop();
 				}
 				else
 				{
@@ -190,17 +191,21 @@ namespace CVLicenseService
 		{
 			base.OnStop();
 
+			// The worker is ended and joined first, so it cannot still be creating or starting the
+			// server, or attaching handlers, while the server closes. The worker itself stops the
+			// service when its settings check fails, and is not ended then.
+			if (this.workerThread != null && this.workerThread != Thread.CurrentThread)
+			{
+				this.workerThread.Abort();
+				this.workerThread.Join();
+			}
+
 			// If no server was ever created, for example because the port or file check failed,
 			// nothing is shut down and no stopped message is written.
 			if (_Server != null)
 			{
 				try
 				{
-					// The worker is ended and joined before Shutdown, so it cannot still be
-					// starting the listener or attaching handlers while the server closes.
-					this.workerThread.Abort();
-					this.workerThread.Join();
-
 					_Server.Shutdown();
 					RemoveEventHandlers();
 

@@ -258,8 +258,8 @@ namespace RenmeLix.LicenseServerController {
             try {
                 // Any failure, such as the service being absent or access being refused, counts as
                 // not running. Callers then skip all scheduler work.
-                ServiceController sc = new ServiceController("Task Scheduler");
-                return sc.Status == ServiceControllerStatus.Running;
+                using (ServiceController sc = new ServiceController("Task Scheduler"))
+                    return sc.Status == ServiceControllerStatus.Running;
             } catch (Exception) {
             }
 
@@ -271,16 +271,19 @@ namespace RenmeLix.LicenseServerController {
                 return false;
 
             TaskScheduler.ITaskService scheduler = new TaskScheduler.TaskScheduler();
-            // Missing values connect to the local scheduler as the current user.
-            scheduler.Connect(Missing.Value, Missing.Value, Missing.Value, Missing.Value);
 
             TaskScheduler.ITaskDefinition task = null;
             TaskScheduler.ITrigger trigger = null;
             TaskScheduler.IExecAction action = null;
-            TaskScheduler.ITaskFolder folder = scheduler.GetFolder(@"\");
-            TaskScheduler.IRegisteredTaskCollection tasks = folder.GetTasks(0);
+            TaskScheduler.ITaskFolder folder = null;
+            TaskScheduler.IRegisteredTaskCollection tasks = null;
 
             try {
+                // Missing values connect to the local scheduler as the current user.
+                scheduler.Connect(Missing.Value, Missing.Value, Missing.Value, Missing.Value);
+                folder = scheduler.GetFolder(@"\");
+                tasks = folder.GetTasks(0);
+
                 //look for existing task
                 foreach (TaskScheduler.IRegisteredTask pTask in tasks) {
                     // Task names are matched case-insensitively, so a task registered with
@@ -384,6 +387,8 @@ namespace RenmeLix.LicenseServerController {
                 // succeeded or failed.
                 if (folder != null && System.Runtime.InteropServices.Marshal.IsComObject(folder))
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+                if (tasks != null && System.Runtime.InteropServices.Marshal.IsComObject(tasks))
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(tasks);
                 if (action != null && System.Runtime.InteropServices.Marshal.IsComObject(action))
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(action);
                 if (trigger != null && System.Runtime.InteropServices.Marshal.IsComObject(trigger))

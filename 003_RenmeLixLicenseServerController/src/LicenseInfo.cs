@@ -144,7 +144,6 @@ namespace RenmeLix.LicenseServerController
                     } else {
                         sStatus = "License file not found.";
                     }
-	                _client.ReleaseLicense(tool.CLSID);
 	            } else {
                     sStatus = "License file not found.";
                 }

@@ -141,6 +141,7 @@ namespace RenmeLix.LicenseServerController {
 
 		public bool EnableRecycleServices {
 			set { 
+				this.chkRecycleService.Enabled = value;
 				if (! value) {
 					this.chkRecycleService.Checked = false;
 					this.toolTip.SetToolTip(this.grpRecycle, "Windows Task Scheduler service must be running for these options to be available.");
@@ -247,9 +248,9 @@ namespace RenmeLix.LicenseServerController {
 		private void CreatePath(string sPath) {
 			string sParent = null;
 
-			// The recursion stops at the first folder that exists, and folders are then created
-			// from the top down.
-			if (!Directory.Exists(sPath)) {
+			// The recursion stops at the first folder that exists, or past the top of the path,
+			// and folders are then created from the top down.
+			if (!String.IsNullOrEmpty(sPath) && !Directory.Exists(sPath)) {
 				sParent = Path.GetDirectoryName(sPath);
 				CreatePath(sParent);
 				Directory.CreateDirectory(sPath);

@@ -21,7 +21,7 @@ namespace System.ServiceProcess
         Paused = 7
     }
 
-    public class ServiceController
+    public class ServiceController : System.ComponentModel.Component
     {
         private const string TaskSchedulerName = "Task Scheduler";
 

@@ -850,27 +850,27 @@ namespace RenmeLix.LicenseServer
 
             ICVServerTool tool = null;
             // compare the toolID to the tool ids
-            if (String.Compare("B0C2E76A-3629-4BBE-B41D-57AD3EC9FF13", strToolID, true) == 0)
+            if (String.Compare(AllocatorServerTool.ClassID, strToolID, true) == 0)
             {
                 tool = new AllocatorServerTool();
             }
-            else if (String.Compare("CF4CDDFD-7A0B-4C04-91B5-1070289B02C2", strToolID, true) == 0)
+            else if (String.Compare(PublisherServerTool.ClassID, strToolID, true) == 0)
             {
                 tool = new PublisherServerTool();
             }
-            else if (String.Compare("6ed564cc-8f5f-4509-83bc-0a473a923f37", strToolID, true) == 0)
+            else if (String.Compare(OptimizerServerTool.ClassID, strToolID, true) == 0)
             {
                 tool = new OptimizerServerTool();
             }
-            else if (String.Compare("CD1E4C0B-97A6-4E5A-8276-91AF745B3719", strToolID, true) == 0)
+            else if (String.Compare(LandFragServerTool.ClassID, strToolID, true) == 0)
             {
                 tool = new LandFragServerTool();
             }
-            else if (String.Compare("A9872368-7D56-4BFA-896D-B5AF943A9E5E", strToolID, true) == 0)
+            else if (String.Compare(Indicators360ServerTool.ClassID, strToolID, true) == 0)
             {
                 tool = new Indicators360ServerTool();
             }
-            else if (String.Compare("254955AB-492D-43DF-9E12-E05ACE7B7BAC", strToolID, true) == 0)
+            else if (String.Compare(Allocator5ServerTool.ClassID, strToolID, true) == 0)
             {
                 tool = new Allocator5ServerTool();
             }

@@ -258,8 +258,8 @@ namespace CVLicenseService
 		/// </summary>
 		private void _Server_LicenseReleased(object sender, RenmeLix.LicenseServer.CVLicenseEventArgs e)
 		{
-			// Releases with product code -1 are not logged.
-			if (e.License.ProductCode == -1)
+			// Tool license releases, whose product code is ecvTOOL, are not logged.
+			if (e.License.ProductCode == (int)ecv_LicenseModule.ecvTOOL)
 				return;
 
 			Logger.Log("License released by user '" + e.License.UserName +

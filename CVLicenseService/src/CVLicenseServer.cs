@@ -250,7 +250,6 @@ namespace RenmeLix.LicenseServer
                 _timeoutTimer.Stop();
             }
 
-            int nClients = _socketClients.Count;
             ICVAsyncSocketClient client;
             int i;
             lock (_socketClients.SyncRoot)
@@ -357,7 +356,6 @@ namespace RenmeLix.LicenseServer
             }
 
             client.Dispose();
-            client = null;
         }
 
         protected virtual void OnLicenseGranted(CVLicenseEventArgs e)
@@ -565,7 +563,7 @@ namespace RenmeLix.LicenseServer
                         client = InitAsyncClient(workerSocket);
                         if (client != null)
                         {
-                            Logger.Log("Created new Client connection " + ((CVAsyncSocketClient)client).Handle);
+                            Logger.Log("Created new Client connection " + client.Handle);
                             lock (_socketClients.SyncRoot)
                             {
                                 _socketClients.Add(client);
@@ -689,14 +687,12 @@ namespace RenmeLix.LicenseServer
         /// <param name="e">A CVMessageReceivedEventArgs object containing event arguments</param>
         private void client_MessageReceived(object sender, CVMessageReceivedEventArgs e)
         {
-            DateTime timeStamp = DateTime.Now;
-            NetMessage msg = null;
             ICVAsyncSocketClient client = sender as ICVAsyncSocketClient;
 
             // Break out messages into prelim lisc. server messages
             // otherwise handle with the server's OnMessageReceived
 
-            msg = e.Message;
+            NetMessage msg = e.Message;
             if (msg != null)
             {
                 switch (msg.MessageType)
@@ -1189,7 +1185,6 @@ namespace RenmeLix.LicenseServer
                         CloseSemaphore();
                         _bIsValid = false;
                         _Status = ecv_LicenseResult.PP_FAILURE;
-                        _bIsValid = false;
                         Logger.Log("License file not valid: " + _LFile.LastError);
                         return false;
                     }

@@ -52,7 +52,7 @@ namespace RenmeLix.LicenseServerController {
             if (_recycleService) {
                 // Recurrence 1 gives 0 weeks and shows "day.", 7 shows "week.", and 14 shows "2
                 // weeks.".
-                int weeks = Convert.ToInt32(_recycleRecurrence / 7);
+                int weeks = _recycleRecurrence / 7;
                 string sState = _recycleStateLbl;
 
                 if (weeks == 0)
@@ -224,7 +224,7 @@ namespace RenmeLix.LicenseServerController {
 
             // Each try waits 10 ms, so 3000 ms gives 300 tries. A negative ms leaves iTries
             // negative, and it is never decremented, so the loop then waits with no time limit.
-            int iTries = Convert.ToInt32(ms / 10);
+            int iTries = ms / 10;
             Cursor.Current = Cursors.WaitCursor;
 
             //prevent logical entries
@@ -310,10 +310,8 @@ namespace RenmeLix.LicenseServerController {
                 else {
                     trigger = task.Triggers.Create(TaskScheduler._TASK_TRIGGER_TYPE2.TASK_TRIGGER_WEEKLY);
                     TaskScheduler.IWeeklyTrigger weekly = (TaskScheduler.IWeeklyTrigger)trigger;
-                    Int16 days = 1;
-
                     //shift (raise to the power of) the number of day from the enum onto the value
-                    days = Convert.ToInt16(System.Math.Pow(2, (int)_recycleDay));
+                    Int16 days = Convert.ToInt16(System.Math.Pow(2, (int)_recycleDay));
                     weekly.DaysOfWeek = days;
                     // Recurrence is stored in days, so 14 gives an interval of 2 weeks. Any value
                     // other than 1 takes this weekly branch.

@@ -61,11 +61,8 @@ namespace RenmeLix.LicenseServerController
 		private void ListTools()
 		{
             //Search for server tool assemblies
-		    DirectoryInfo libPath = null;
-		    FileInfo[] fileItems = null;
-
-            libPath = new DirectoryInfo(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
-            fileItems = libPath.GetFiles("*.dll");
+            DirectoryInfo libPath = new DirectoryInfo(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
+            FileInfo[] fileItems = libPath.GetFiles("*.dll");
 
 			Cursor.Current = Cursors.WaitCursor;
 			try
@@ -252,8 +249,7 @@ namespace RenmeLix.LicenseServerController
 	        // MultiSelect is off, so this is 0 or 1. At 0 the selection was cleared and the tip is
 	        // hidden.
 	        if (lstTools.SelectedIndices.Count == 1) {
-	            ICVServerTool tool = null;
-                tool = (ICVServerTool) lstTools.SelectedItems[0].Tag;
+	            ICVServerTool tool = (ICVServerTool) lstTools.SelectedItems[0].Tag;
 	            if (tool.RequiresLicense) {
 	                ListViewItem item = lstTools.SelectedItems[0];
 	                // The status cell may be missing if listing stopped before it was filled.

@@ -416,20 +416,14 @@ namespace RenmeLix.LicenseServerController
 		{
 			get
 			{
-				string usrMsg = null;
-				usrMsg = this.EnabledMessage;
-
-				usrMsg = usrMsg + Environment.NewLine + this.Message;
-
-				return usrMsg;
+				return this.EnabledMessage + Environment.NewLine + this.Message;
 			}
 		}
 		public string UserReason
 		{
 			get
 			{
-				string usrReason = null;
-				usrReason = this.Message;
+				string usrReason = this.Message;
 				// Only an empty string falls back to the default message.
 				if (usrReason == "")
 					usrReason = _defaultMessage;

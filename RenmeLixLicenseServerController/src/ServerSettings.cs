@@ -72,7 +72,7 @@ namespace RenmeLix.LicenseServerController {
 			get { return _iPort; }
 			set {
 				// Values outside the control's range are ignored and the previous port is kept.
-				if (((decimal)value >= this.udPort.Minimum) && ((decimal)value <= this.udPort.Maximum)) {
+				if ((value >= this.udPort.Minimum) && (value <= this.udPort.Maximum)) {
 					_iPort = value;
 				}
 			}
@@ -164,7 +164,7 @@ namespace RenmeLix.LicenseServerController {
 			try {
 				// Verify supplied port
 				iPort = Convert.ToInt32(this.udPort.Value);
-				if (((decimal)iPort < this.udPort.Minimum) || ((decimal)iPort > this.udPort.Maximum))
+				if ((iPort < this.udPort.Minimum) || (iPort > this.udPort.Maximum))
 					throw new Exception();
 
 				if (_iPort != iPort) {
@@ -189,7 +189,6 @@ namespace RenmeLix.LicenseServerController {
 						FileStream newFile = File.Create(this.txtLogFile.Text);
 						// The new file is closed at once so it is not held open.
 						newFile.Close();
-						newFile = null;
 						Application.DoEvents();
 					}
 				}
@@ -230,7 +229,7 @@ namespace RenmeLix.LicenseServerController {
 				}
 				else {
 					iRecur = Convert.ToInt32(this.udWeeks.Value);
-					if (((decimal)iRecur < this.udWeeks.Minimum) || ((decimal)iRecur > this.udWeeks.Maximum))
+					if ((iRecur < this.udWeeks.Minimum) || (iRecur > this.udWeeks.Maximum))
 						throw new Exception();
 					// The recurrence is stored in days, so 3 weeks is saved as 21. OnLoad divides
 					// by 7 to get the weeks back.
@@ -246,13 +245,10 @@ namespace RenmeLix.LicenseServerController {
 		}
 
 		private void CreatePath(string sPath) {
-			string sParent = null;
-
 			// The recursion stops at the first folder that exists, or past the top of the path,
 			// and folders are then created from the top down.
 			if (!String.IsNullOrEmpty(sPath) && !Directory.Exists(sPath)) {
-				sParent = Path.GetDirectoryName(sPath);
-				CreatePath(sParent);
+				CreatePath(Path.GetDirectoryName(sPath));
 				Directory.CreateDirectory(sPath);
 			}
 		}
@@ -277,7 +273,7 @@ namespace RenmeLix.LicenseServerController {
 
 			// An unset port of 0, or any other value outside 1 to 32767, is replaced by 18000 and
 			// counts as a change.
-			if (((decimal)this._iPort < this.udPort.Minimum) || ((decimal)this._iPort > this.udPort.Maximum)) {
+			if ((this._iPort < this.udPort.Minimum) || (this._iPort > this.udPort.Maximum)) {
 				this._iPort = 18000;
 				this._settingsChanged = true;
 			}
@@ -315,8 +311,8 @@ namespace RenmeLix.LicenseServerController {
 			// Converts the stored day count back to weeks, e.g. 14 days gives 2 and 21 gives 3. A
 			// daily value of 1 gives 0, which is outside the 1 to 10 range, so the box falls back
 			// to 1.
-			int iWeeks = Convert.ToInt32(this._recycleRecur / 7);
-			if (((decimal)iWeeks < this.udWeeks.Minimum) || ((decimal)iWeeks > this.udWeeks.Maximum)) {
+			int iWeeks = this._recycleRecur / 7;
+			if ((iWeeks < this.udWeeks.Minimum) || (iWeeks > this.udWeeks.Maximum)) {
 				iWeeks = 1;
 			}
 			this.udWeeks.Value = iWeeks;

@@ -49,7 +49,7 @@ namespace RenmeLix.LicenseServer
         // Track connected clients: 
         private ArrayList _socketClients = ArrayList.Synchronized(new ArrayList());
         private bool _bCancel = false;
-        private bool _ListenThread = false;
+        private bool _bListening = false;
         private string _sLicFile = "";
         private System.Timers.Timer _timeoutTimer;
         private bool _waitingForPingback = false;
@@ -99,7 +99,7 @@ namespace RenmeLix.LicenseServer
             }
             set
             {
-                if (_ListenThread)
+                if (_bListening)
                 {
                     throw new CVLicenseException("Can't change the license file location while the server is running.");
                 }
@@ -111,7 +111,7 @@ namespace RenmeLix.LicenseServer
         {
             get
             {
-                return _ListenThread;
+                return _bListening;
             }
         }
         #endregion
@@ -151,7 +151,7 @@ namespace RenmeLix.LicenseServer
         /// </summary>
         public void StartListen(int iPort)
         {
-            if (_ListenThread)
+            if (_bListening)
             {
                 StopListen();
             }
@@ -176,7 +176,7 @@ namespace RenmeLix.LicenseServer
                     _Server.BeginAccept(new AsyncCallback(Listen), _Server);
                     
                     Logger.Log("StartListen() - BeginAccept");
-                    _ListenThread = true;
+                    _bListening = true;
                 }
                 else
                 {
@@ -244,7 +244,7 @@ namespace RenmeLix.LicenseServer
             _bCancel = true;
 
             Logger.Log("LicenseServer.StopListen()");
-            _ListenThread = false;
+            _bListening = false;
             if (_timeoutTimer != null)
             {
                 _timeoutTimer.Stop();
@@ -514,9 +514,9 @@ namespace RenmeLix.LicenseServer
                     int availLic = lic.LicensesLeft + 1;
                     lic.Release();
                     _Licenses.TryRemove(lic);
-                    foreach (CVLicense _lic in _Licenses)
+                    foreach (CVLicense remainingLic in _Licenses)
                     {
-                        availLic = _lic.LicensesLeft;
+                        availLic = remainingLic.LicensesLeft;
                         break;
                     }
 
